@@ -54,7 +54,7 @@ public class Plugin : BaseUnityPlugin
         FillMax.Init(Config);
         MultiUserChest.Init(Config);
         SharedMap.Init(Config);
-        // One Harmony instance keyed by the plugin GUID, so UnpatchSelf in OnDestroy removes only
+        // One Harmony instance keyed by the plugin GUID, so UnpatchAll(Guid) in OnDestroy removes only
         // these patches.
         _harmony = new Harmony(Guid);
         PatchEachClass();
@@ -137,10 +137,10 @@ public class Plugin : BaseUnityPlugin
         Log.LogInfo($"{Name} {Version} loaded: {ok} patches applied, {failed} failed.");
     }
 
-    // UnpatchSelf reverses only this GUID's patches.
+    // UnpatchAll with this GUID reverses only this plug-in's patches.
     private void OnDestroy()
     {
         _watcher?.Dispose();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
     }
 }
