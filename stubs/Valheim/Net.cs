@@ -144,11 +144,13 @@ public class ZNet : MonoBehaviour
     /// <summary>The server learns who a new connection is: the peer's id and name.</summary>
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
-        var peer = m_peers.Find(p => p.m_rpc == rpc);
+        var peer = GetPeer(rpc);
         if (peer == null) m_peers.Add(peer = new ZNetPeer(rpc));
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
     }
+
+    public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
 
     public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
 

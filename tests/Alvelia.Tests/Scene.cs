@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Alvelia.Tests;
+
+/// <summary>Builds the game objects the tests run the plug-in against, as the game sets them up.</summary>
+internal static class Scene
+{
+    private static GameObject _prefabs;
+    private static readonly Dictionary<Type, MonoBehaviour> Singles = new();
+
+    /// <summary>A new network session (ZNet.Awake) with this process as the server or a client.</summary>
+    public static ZNet NewSession(bool server = true, long uid = 1)
+    {
+        if (ZNet.instance) Object.Destroy(ZNet.instance.gameObject);
+        ZNet.m_sessionID = uid;
+        var go = new GameObject("_NetScene");
+        go.SetActive(false);
+        var net = go.AddComponent<ZNet>();
+        net.m_isServer = server;
+        go.SetActive(true);
+        return net;
+    }
+
+    /// <summary>Acts as another peer: the process's role and id change, its objects stay.</summary>
+    public static void ActAs(bool server, long uid)
+    {
+        ZNet.instance.m_isServer = server;
+        ZNet.m_sessionID = uid;
+    }
+
+    public static void Pump(int times = 1)
+    {
+        for (int i = 0; i < times; i++) ZRoutedRpc.instance.Pump();
+    }
+
+    /// <summary>Runs frames of 1/60 s for the given game time, letting other threads deliver between them.</summary>
+    public static void RunFor(float seconds, int sleepMs = 0)
+    {
+        for (float t = 0; t < seconds; t += 1f / 60f)
+        {
+            Frames.Run(1f / 60f);
+            if (sleepMs > 0) System.Threading.Thread.Sleep(sleepMs);
+        }
+    }
+
+    /// <summary>A singleton of the game's, made once and kept.</summary>
+    public static T Single<T>() where T : MonoBehaviour
+    {
+        if (Singles.TryGetValue(typeof(T), out var found) && found) return (T)found;
+        var made = new GameObject(typeof(T).Name).AddComponent<T>();
+        Singles[typeof(T)] = made;
+        return made;
+    }
+
+    /// <summary>A prefab: it sits under an inactive holder, so nothing on it wakes.</summary>
+    public static GameObject Prefab(string name, params Type[] components)
+    {
+        if (!_prefabs)
+        {
+            _prefabs = new GameObject("_Prefabs");
+            _prefabs.SetActive(false);
+        }
+        var go = new GameObject(name, components);
+        go.transform.SetParent(_prefabs.transform);
+        return go;
+    }
+
+    /// <summary>An item prefab registered in ObjectDB.</summary>
+    public static ItemDrop Item(string name, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+    {
+        var go = Prefab(name, typeof(ItemDrop));
+        var drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + name.ToLowerInvariant(), m_maxStackSize = maxStack, m_itemType = type };
+        drop.m_itemData.m_dropPrefab = go;
+        Single<ObjectDB>().m_items.Add(go);
+        return drop;
+    }
+}
