@@ -49,10 +49,8 @@ internal static class Scene
     /// <summary>A singleton of the game's, made once and kept.</summary>
     public static T Single<T>() where T : MonoBehaviour
     {
-        if (Singles.TryGetValue(typeof(T), out var found) && found) return (T)found;
-        var made = new GameObject(typeof(T).Name).AddComponent<T>();
-        Singles[typeof(T)] = made;
-        return made;
+        Single(typeof(T));
+        return (T)Singles[typeof(T)];
     }
 
     /// <summary>A prefab: it sits under an inactive holder, so nothing on it wakes.</summary>
@@ -66,6 +64,48 @@ internal static class Scene
         var go = new GameObject(name, components);
         go.transform.SetParent(_prefabs.transform);
         return go;
+    }
+
+    /// <summary>The local player, new for each test, in a world with the game's singletons.</summary>
+    public static Player LocalPlayer()
+    {
+        foreach (var single in new[] { typeof(Game), typeof(MessageHud), typeof(ZoneSystem), typeof(DLCMan), typeof(EnvMan) })
+            Single(single);
+        if (!ZNet.instance) NewSession();
+        if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
+        Player.m_localPlayer = NewPlayer();
+        return Player.m_localPlayer;
+    }
+
+    public static Player NewPlayer()
+    {
+        var go = new GameObject("Player");
+        go.AddComponent<ZNetView>();
+        return go.AddComponent<Player>();
+    }
+
+    /// <summary>Gives the player an item of the prefab and returns it.</summary>
+    public static ItemDrop.ItemData Give(Humanoid who, ItemDrop prefab, int stack = 1)
+    {
+        var item = prefab.m_itemData.Clone();
+        item.m_stack = stack;
+        who.GetInventory().AddItem(item);
+        return item;
+    }
+
+    /// <summary>Runs the body with the setting at the value, then puts the setting back.</summary>
+    public static void With<T>(Alvelia.Core.Setting<T> setting, T value, Action body)
+    {
+        var old = setting.Entry.Value;
+        setting.Entry.Value = value;
+        try { body(); }
+        finally { setting.Entry.Value = old; }
+    }
+
+    private static void Single(Type type)
+    {
+        if (Singles.TryGetValue(type, out var found) && found) return;
+        Singles[type] = (MonoBehaviour)new GameObject(type.Name).AddComponent(type);
     }
 
     /// <summary>An item prefab registered in ObjectDB.</summary>
