@@ -328,6 +328,7 @@ public class Player : Humanoid
             {
                 foreach (Food food in m_foods)
                     if (food.CanEatAgain() && (eaten == null || food.m_time < eaten.m_time)) eaten = food;
+                if (eaten == null) return false;
             }
         }
         eaten.m_name = shared.m_name;
@@ -618,7 +619,12 @@ public class StatusEffect : ScriptableObject
 
     public int NameHash() => m_nameHash == 0 ? m_nameHash = name.GetStableHashCode() : m_nameHash;
 
-    public StatusEffect Clone() => Object.Instantiate(this);
+    public StatusEffect Clone()
+    {
+        var clone = Object.Instantiate(this);
+        clone.name = name;
+        return clone;
+    }
 
     public virtual void Setup(Character character) => m_character = character;
 

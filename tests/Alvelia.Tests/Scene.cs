@@ -61,8 +61,10 @@ internal static class Scene
             _prefabs = new GameObject("_Prefabs");
             _prefabs.SetActive(false);
         }
-        var go = new GameObject(name, components);
+        var go = new GameObject(name, Array.FindAll(components, typeof(Transform).IsAssignableFrom));
         go.transform.SetParent(_prefabs.transform);
+        foreach (var type in components)
+            if (!typeof(Transform).IsAssignableFrom(type)) go.AddComponent(type);
         return go;
     }
 
