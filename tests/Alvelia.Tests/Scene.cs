@@ -10,6 +10,7 @@ internal static class Scene
 {
     private static GameObject _prefabs;
     private static readonly Dictionary<Type, MonoBehaviour> Singles = new();
+    private static int _players;
 
     /// <summary>A new network session (ZNet.Awake) with this process as the server or a client.</summary>
     public static ZNet NewSession(bool server = true, long uid = 1)
@@ -76,6 +77,8 @@ internal static class Scene
         if (!ZNet.instance) NewSession();
         if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
         Player.m_localPlayer = NewPlayer();
+        // Each test's player stands far from the others' chests and crops.
+        Player.m_localPlayer.transform.position = new Vector3(1000f * ++_players, 0f, 0f);
         return Player.m_localPlayer;
     }
 
@@ -89,10 +92,52 @@ internal static class Scene
     /// <summary>Gives the player an item of the prefab and returns it.</summary>
     public static ItemDrop.ItemData Give(Humanoid who, ItemDrop prefab, int stack = 1)
     {
+        return Give(who.GetInventory(), prefab, stack);
+    }
+
+    public static string LastMessage => MessageHud.instance.m_messages[^1];
+
+    /// <summary>A built chest near the local player, holding the items given.</summary>
+    public static Container Chest(float distance, ItemDrop item = null, int amount = 0, params Type[] extra)
+    {
+        var go = new GameObject("piece_chest_wood");
+        go.transform.position = Player.m_localPlayer.transform.position + new Vector3(distance, 0f, 0f);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>();
+        foreach (var type in extra) go.AddComponent(type);
+        var chest = go.AddComponent<Container>();
+        if (item) Give(chest.GetInventory(), item, amount);
+        return chest;
+    }
+
+    public static ItemDrop.ItemData Give(Inventory inventory, ItemDrop prefab, int stack)
+    {
         var item = prefab.m_itemData.Clone();
         item.m_stack = stack;
-        who.GetInventory().AddItem(item);
+        inventory.AddItem(item);
         return item;
+    }
+
+    /// <summary>The inventory window, with its take-all button and its two grids.</summary>
+    public static InventoryGui Gui()
+    {
+        if (InventoryGui.instance) return InventoryGui.instance;
+        var go = new GameObject("InventoryGui");
+        go.SetActive(false);
+        var gui = go.AddComponent<InventoryGui>();
+        gui.m_player = (RectTransform)new GameObject("Player", typeof(RectTransform)).transform;
+        gui.m_player.SetParent(go.transform);
+        var takeAll = new GameObject("TakeAll", typeof(RectTransform));
+        takeAll.transform.SetParent(go.transform);
+        ((RectTransform)takeAll.transform).sizeDelta = new Vector2(100f, 30f);
+        gui.m_takeAllButton = takeAll.AddComponent<UnityEngine.UI.Button>();
+        var label = new GameObject("Text", typeof(RectTransform));
+        label.transform.SetParent(takeAll.transform);
+        label.AddComponent<TMPro.TextMeshProUGUI>().text = "Take all";
+        gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        gui.m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        go.SetActive(true);
+        return gui;
     }
 
     /// <summary>Runs the body with the setting at the value, then puts the setting back.</summary>
