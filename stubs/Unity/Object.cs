@@ -11,7 +11,13 @@ namespace UnityEngine
     {
         internal bool m_destroyed;
 
-        public string name { get; set; } = "";
+        private string m_name = "";
+
+        public virtual string name
+        {
+            get => m_name;
+            set => m_name = value;
+        }
 
         // Unity's rule: a destroyed object compares equal to null and converts to false.
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.m_destroyed;
@@ -121,7 +127,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
-            c.name = name;
             m_components.Add(c);
             if (c is MonoBehaviour mb && activeInHierarchy) Frames.Awake(mb);
             return c;
@@ -162,6 +167,13 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
 
         public Transform transform => m_gameObject.transform;
+
+        // A component's name is its GameObject's.
+        public override string name
+        {
+            get => m_gameObject.name;
+            set => m_gameObject.name = value;
+        }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
 
