@@ -18,9 +18,6 @@ namespace BepInEx.Configuration
         private bool _holdSave;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -95,19 +92,6 @@ namespace BepInEx.Configuration
                 if (eq > 0) _fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -160,7 +144,8 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(value, _value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                // A changed value is written to the file at once.
+                ConfigFile.Save();
             }
         }
 
@@ -177,22 +162,16 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
 
         public abstract string ToDescriptionString();
@@ -203,9 +182,8 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be bigger than minValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }

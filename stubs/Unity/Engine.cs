@@ -20,16 +20,10 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
         E = 101,
         G = 103,
         RightShift = 303,
         LeftShift = 304,
-        RightControl = 305,
-        LeftControl = 306,
-        RightAlt = 307,
         LeftAlt = 308,
     }
 

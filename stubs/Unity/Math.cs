@@ -140,7 +140,6 @@ namespace UnityEngine
         public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
-        public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 }

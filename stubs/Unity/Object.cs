@@ -39,17 +39,12 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)Cloner.Clone(original, null);
-            var t = clone is GameObject go ? go.transform : (clone as Component)?.transform;
-            if (t != null)
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)Cloner.Clone(original, null, t =>
             {
                 t.position = position;
                 t.rotation = rotation;
-            }
-            return clone;
-        }
+            });
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
@@ -107,8 +102,6 @@ namespace UnityEngine
             transform.m_gameObject = this;
             m_components.Add(transform);
         }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_activeSelf;
 
@@ -312,7 +305,8 @@ namespace UnityEngine
     /// <summary>Copies objects as Instantiate does: references inside the copy point at the copy's own parts.</summary>
     internal static class Cloner
     {
-        public static Object Clone(Object original, Transform parent)
+        /// <summary>Copies the object; a copied GameObject is placed, then its behaviours wake.</summary>
+        public static Object Clone(Object original, Transform parent, Action<Transform> place = null)
         {
             var map = new Dictionary<object, object>(ReferenceComparer.Instance);
             GameObject root = original is GameObject g ? g : (original as Component)?.gameObject;
@@ -327,8 +321,10 @@ namespace UnityEngine
             clone.name = root.name + "(Clone)";
             foreach (var pair in new List<KeyValuePair<object, object>>(map))
                 if (pair.Value is Component c && !(c is Transform)) FixFields(c, map);
+            clone.m_activeSelf = false;
             if (parent != null) clone.transform.SetParent(parent);
-            Frames.AwakeTree(clone);
+            place?.Invoke(clone.transform);
+            clone.SetActive(root.m_activeSelf);
             return (Object)map[original];
         }
 

@@ -141,17 +141,9 @@ public class Player : Humanoid
     {
         Valid,
         Invalid,
-        BlockedbyPlayer,
-        NoBuildZone,
-        PrivateZone,
         MoreSpace,
-        NoTeleportArea,
-        ExtensionMissingStation,
         WrongBiome,
         NeedCultivated,
-        NeedDirt,
-        NotInDungeon,
-        NoRayHits,
     }
 
     [Serializable]
@@ -697,17 +689,8 @@ public class Skills : MonoBehaviour
     {
         None = 0,
         Swords = 1,
-        Knives = 2,
-        Clubs = 3,
-        Polearms = 4,
-        Spears = 5,
-        Blocking = 6,
         Axes = 7,
         Bows = 8,
-        Unarmed = 11,
-        Pickaxes = 12,
-        WoodCutting = 13,
-        Crossbows = 14,
         Run = 102,
     }
 

@@ -136,7 +136,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2,
     }
 
@@ -214,28 +213,15 @@ public class HitData
     public enum DamageType
     {
         Blunt = 1,
-        Slash = 2,
-        Pierce = 4,
-        Chop = 8,
-        Pickaxe = 16,
-        Fire = 32,
-        Frost = 64,
-        Lightning = 128,
-        Poison = 256,
-        Spirit = 512,
     }
 
     public enum DamageModifier
     {
         Normal,
         Resistant,
-        Weak,
         Immune,
-        Ignore,
         VeryResistant,
-        VeryWeak,
         SlightlyResistant,
-        SlightlyWeak,
     }
 
     [Serializable]
@@ -271,6 +257,5 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_id;
     }
 }

@@ -50,12 +50,6 @@ public class InventoryGui : MonoBehaviour
         if (m_playerGrid && Player.m_localPlayer) m_playerGrid.m_inventory = Player.m_localPlayer.GetInventory();
     }
 
-    public void CloseContainer()
-    {
-        if (m_currentContainer && m_currentContainer.m_nview.IsOwner()) m_currentContainer.SetInUse(false);
-        m_currentContainer = null;
-    }
-
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         if (m_dragGo) Object.Destroy(m_dragGo);
@@ -160,12 +154,8 @@ public class Minimap : MonoBehaviour
         Icon2,
         Icon3,
         Death,
-        Bed,
         Icon4,
-        Shout,
-        None,
         Boss,
-        Player,
     }
 
     public class PinData

@@ -14,7 +14,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0,
             Material = 1,
             Consumable = 2,
             OneHandedWeapon = 3,
@@ -26,7 +25,6 @@ public class ItemDrop : MonoBehaviour
             Legs = 11,
             TwoHandedWeapon = 14,
             Torch = 15,
-            Misc = 16,
             Tool = 19,
         }
 
@@ -36,7 +34,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public bool m_questItem;
             public Sprite[] m_icons = new Sprite[0];
             public Skills.SkillType m_skillType;
@@ -392,7 +389,6 @@ public class Piece : MonoBehaviour
         Furniture = 4,
         Feasts = 5,
         Food = 6,
-        Meads = 7,
     }
 
     [Serializable]

@@ -28,7 +28,6 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
@@ -50,7 +49,6 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
@@ -73,7 +71,6 @@ public class ZPackage
             case int i: Write(i); break;
             case long l: Write(l); break;
             case float f: Write(f); break;
-            case double d: Write(d); break;
             case bool b: Write(b); break;
             case string s: Write(s); break;
             case byte[] bytes: Write(bytes); break;
@@ -88,7 +85,6 @@ public class ZPackage
         if (type == typeof(int)) return ReadInt();
         if (type == typeof(long)) return ReadLong();
         if (type == typeof(float)) return ReadSingle();
-        if (type == typeof(double)) return ReadDouble();
         if (type == typeof(bool)) return ReadBool();
         if (type == typeof(string)) return ReadString();
         if (type == typeof(byte[])) return ReadByteArray();
@@ -287,7 +283,6 @@ public class ZDO
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public bool HasOwner() => m_owner != 0;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
 
@@ -342,8 +337,6 @@ public static class ZDOVars
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_content = "Content".GetStableHashCode();
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
-    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
-    public static readonly int s_owner = "owner".GetStableHashCode();
 }
 
 public class ZNetView : MonoBehaviour
@@ -369,7 +362,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);

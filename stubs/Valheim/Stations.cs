@@ -241,7 +241,6 @@ public class CookingStation : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public ZNetView m_nview;

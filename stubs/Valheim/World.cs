@@ -10,7 +10,6 @@ public class Container : MonoBehaviour
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public,
     }
 
@@ -232,7 +231,6 @@ public class Plant : MonoBehaviour
     {
         Healthy,
         NoSun,
-        NotEnoughSpace,
         WrongBiome,
     }
 
@@ -314,9 +312,6 @@ public class Heightmap : MonoBehaviour
         Mountain = 4,
         BlackForest = 8,
         Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 256,
         Mistlands = 512,
     }
 
