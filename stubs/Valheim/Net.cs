@@ -169,7 +169,7 @@ public class RoutedMethod
     public RoutedMethod(Delegate action)
     {
         m_action = action;
-        var args = action.Method.GetParameters();
+        var args = action.GetType().GetMethod("Invoke").GetParameters();
         m_types = new Type[args.Length - 1];
         for (int i = 1; i < args.Length; i++) m_types[i - 1] = args[i].ParameterType;
     }
