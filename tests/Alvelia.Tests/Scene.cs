@@ -32,10 +32,7 @@ internal static class Scene
         ZNet.m_sessionID = uid;
     }
 
-    public static void Pump(int times = 1)
-    {
-        for (int i = 0; i < times; i++) ZRoutedRpc.instance.Pump();
-    }
+    public static void Pump() => ZRoutedRpc.instance.Pump();
 
     /// <summary>Runs frames of 1/60 s for the given game time, letting other threads deliver between them.</summary>
     public static void RunFor(float seconds, int sleepMs = 0)
