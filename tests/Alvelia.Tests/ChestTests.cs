@@ -70,18 +70,12 @@ public class ChestTests
         Scene.Chest(4f, Wood, 20);
         Scene.Chest(6f, ore, 5);
         Scene.Chest(6f, fish, 5);
-        T Station<T>() where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.AddComponent<ZNetView>();
-            return go.AddComponent<T>();
-        }
-        var smelter = Station<Smelter>();
+        var smelter = Scene.Networked<Smelter>();
         smelter.m_fuelItem = Wood;
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore });
-        var fire = Station<Fireplace>();
+        var fire = Scene.Networked<Fireplace>();
         fire.m_fuelItem = Wood;
-        var oven = Station<CookingStation>();
+        var oven = Scene.Networked<CookingStation>();
         oven.m_fuelItem = Wood;
         oven.m_conversion.Add(new CookingStation.ItemConversion { m_from = fish, m_to = Stone });
 

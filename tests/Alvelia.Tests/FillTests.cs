@@ -8,13 +8,6 @@ public class FillTests
 {
     public FillTests(PluginFixture plugin) { }
 
-    private static T Station<T>() where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.AddComponent<ZNetView>();
-        return go.AddComponent<T>();
-    }
-
     [Fact]
     public void ShiftFeedsUntilTheStationIsFull()
     {
@@ -26,17 +19,17 @@ public class FillTests
             Scene.Give(player, ore, 50);
             Scene.Give(player, wood, 50);
         }
-        var smelter = Station<Smelter>();
+        var smelter = Scene.Networked<Smelter>();
         smelter.m_fuelItem = wood;
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore });
         smelter.m_nview.GetZDO().Set(ZDOVars.s_queued, 3);
-        var fire = Station<Fireplace>();
+        var fire = Scene.Networked<Fireplace>();
         fire.m_fuelItem = wood;
-        var oven = Station<CookingStation>();
+        var oven = Scene.Networked<CookingStation>();
         oven.m_fuelItem = wood;
-        var shield = Station<ShieldGenerator>();
+        var shield = Scene.Networked<ShieldGenerator>();
         shield.m_fuelItems.Add(wood);
-        var turret = Station<Turret>();
+        var turret = Scene.Networked<Turret>();
         turret.m_allowedAmmo.Add(wood);
 
         smelter.OnAddOre(null, player, null);

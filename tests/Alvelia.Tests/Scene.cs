@@ -79,11 +79,15 @@ internal static class Scene
         return Player.m_localPlayer;
     }
 
-    public static Player NewPlayer()
+    public static Player NewPlayer() => Networked<Player>("Player");
+
+    /// <summary>A networked object of the game: a GameObject with a ZNetView (and so a ZDO) and the component.</summary>
+    public static T Networked<T>(string name = null) where T : Component
     {
-        var go = new GameObject("Player");
+        if (!ZNet.instance) NewSession();
+        var go = new GameObject(name ?? typeof(T).Name);
         go.AddComponent<ZNetView>();
-        return go.AddComponent<Player>();
+        return go.AddComponent<T>();
     }
 
     /// <summary>Gives the player an item of the prefab and returns it.</summary>

@@ -9,18 +9,10 @@ public class WorldTests
 {
     public WorldTests(PluginFixture plugin) { }
 
-    private static T Networked<T>(string name) where T : Component
-    {
-        if (!ZNet.instance) Scene.NewSession();
-        var go = new GameObject(name);
-        go.AddComponent<ZNetView>();
-        return go.AddComponent<T>();
-    }
-
     [Fact]
     public void SupportIsLostHalfAsFast()
     {
-        var wall = Networked<WearNTear>("wood_wall");
+        var wall = Scene.Networked<WearNTear>("wood_wall");
         wall.GetMaterialProperties(out _, out _, out float horizontal, out float vertical);
         Assert.Equal((0.1f, 0.05f), (horizontal, vertical));
         Scene.With(Building.StabilityEnabled, false, () =>
@@ -33,7 +25,7 @@ public class WorldTests
     [Fact]
     public void RainDoesNotWearUnroofedPieces()
     {
-        var wall = Networked<WearNTear>("wood_wall");
+        var wall = Scene.Networked<WearNTear>("wood_wall");
         wall.UpdateWear(10f);
         Assert.Equal(100f, wall.GetHealth());
         Assert.True(wall.m_noRoofWear);
@@ -44,7 +36,7 @@ public class WorldTests
     [Fact]
     public void LitFiresKeepTheirFuel()
     {
-        var fire = Networked<Fireplace>("fire_pit");
+        var fire = Scene.Networked<Fireplace>("fire_pit");
         ZNet.instance.m_netTime += 60.0;
         fire.UpdateFireplace();
         Assert.Equal(3f, fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel));
@@ -60,9 +52,9 @@ public class WorldTests
     [Fact]
     public void PortalsTakeNoDamage()
     {
-        var portal = Networked<WearNTear>("portal_wood");
+        var portal = Scene.Networked<WearNTear>("portal_wood");
         portal.gameObject.AddComponent<TeleportWorld>();
-        var wall = Networked<WearNTear>("wood_wall");
+        var wall = Scene.Networked<WearNTear>("wood_wall");
         Assert.False(portal.ApplyDamage(10f));
         Assert.True(wall.ApplyDamage(10f));
         Assert.Equal((100f, 90f), (portal.GetHealth(), wall.GetHealth()));
@@ -128,7 +120,7 @@ public class WorldTests
         Scene.LocalPlayer();
         MonsterAI Creature(bool tamed)
         {
-            var wolf = Networked<Character>("Wolf");
+            var wolf = Scene.Networked<Character>("Wolf");
             wolf.m_tamed = tamed;
             wolf.m_health = 10f;
             wolf.m_maxHealth = 100f;
