@@ -160,14 +160,13 @@ public static class Death
 
             var inventory = __instance.m_inventory;
             var zone = ZoneSystem.instance;
-            // With the DeathDeleteItems world key set, no grave is made. An empty inventory needs
-            // no grave either.
-            if (inventory.NrOfItems() == 0 || zone.GetGlobalKey(GlobalKeys.DeathDeleteItems))
+            // An empty inventory needs no grave.
+            if (inventory.NrOfItems() == 0)
                 return false;
 
             // Follows the world keys about unequipped items, which are removed before the grave is
-            // filled.
-            if (zone.GetGlobalKey(GlobalKeys.DeathKeepEquip) || zone.GetGlobalKey(GlobalKeys.DeathDeleteUnequipped))
+            // filled. With DeathDeleteItems that leaves nothing for a grave, so none is made.
+            if (zone.GetGlobalKey(GlobalKeys.DeathDeleteItems) || zone.GetGlobalKey(GlobalKeys.DeathDeleteUnequipped))
                 inventory.RemoveUnequipped();
 
             var anyUnequipped = false;

@@ -71,6 +71,17 @@ public class DeathTests
         // With nothing but equipped items there is nothing to leave behind.
         player.OnDeath();
         Assert.Single(Spawned.All);
+
+        // DeathKeepEquip still leaves a grave; DeathDeleteItems deletes the rest and leaves none.
+        foreach (var key in new[] { "deathkeepequip", "deathdeleteitems" })
+        {
+            Scene.Give(player, Wood, 10);
+            ZoneSystem.instance.m_globalKeys.Add(key);
+            player.OnDeath();
+            ZoneSystem.instance.m_globalKeys.Remove(key);
+            Assert.Equal(new[] { armor, sword }, player.GetInventory().GetAllItems());
+            Assert.Equal(2, Spawned.All.Count);
+        }
     }
 
     [Fact]
