@@ -33,9 +33,10 @@ public static class FreeBuild
             return false;
         switch (piece.m_category)
         {
+            case Piece.PieceCategory.Feasts:
+                return false;
             case Piece.PieceCategory.BuildingWorkbench:
             case Piece.PieceCategory.BuildingStonecutter:
-            case Piece.PieceCategory.Feasts:
                 return true;
             case Piece.PieceCategory.Furniture:
                 // Furniture is free in StructuresAndFurniture and in every later mode of the enum.

@@ -34,6 +34,7 @@ public class FreeBuildTests
         var chair = Piece("piece_chair", global::Piece.PieceCategory.Furniture, bench);
         var sign = Piece("sign", global::Piece.PieceCategory.Misc, null);
         var feast = Piece("feast", global::Piece.PieceCategory.Feasts, null, typeof(Feast));
+        var feastTab = Piece("feast_tab", global::Piece.PieceCategory.Feasts, null);
         player.m_buildPieces = Scene.Prefab("_Hammer", typeof(PieceTable)).GetComponent<PieceTable>();
         player.m_buildPieces.m_pieces.Add(wall.gameObject);
         Assert.False(player.HaveRequirements(wall, Mode.CanBuild));
@@ -77,6 +78,7 @@ public class FreeBuildTests
         {
             Assert.True(player.HaveRequirements(sign, Mode.CanBuild));
             Assert.False(player.HaveRequirements(feast, Mode.CanBuild));
+            Assert.False(player.HaveRequirements(feastTab, Mode.CanBuild));
         });
     }
 
