@@ -282,7 +282,8 @@ namespace Alvelia.Features
                 if (empty != null)
                 {
                     empty.gameObject.SetActive(false);
-                    if (visual.GetComponentsInChildren<Renderer>(false).Length == 0)
+                    // The copy sits under an inactive holder, so each renderer's parts are checked up to the copy.
+                    if (!Array.Exists(visual.GetComponentsInChildren<Renderer>(true), r => ShownIn(r.transform, visual.transform)))
                     {
                         // Restored when hiding it left no visible renderer, such as a mushroom
                         // that is only its picked part.
@@ -294,6 +295,8 @@ namespace Alvelia.Features
             Strip(visual);
             return visual;
         }
+
+        static bool ShownIn(Transform t, Transform root) => t == root || (t.gameObject.activeSelf && ShownIn(t.parent, root));
 
         /// <summary>
         /// Returns null when target is not under root.

@@ -88,7 +88,12 @@ public class FarmingTests
         foreach (var (item, grown) in plants)
         {
             var drop = Scene.Item(item, 50);
-            var bush = Scene.Prefab(grown, typeof(ZNetView), typeof(Pickable), typeof(MeshRenderer), typeof(LODGroup));
+            var bush = Scene.Prefab(grown, typeof(ZNetView), typeof(Pickable), typeof(LODGroup));
+            // The part hidden when picked; a mushroom is nothing else.
+            if (item != "Mushroom") bush.AddComponent<MeshRenderer>();
+            var picked = new GameObject("picked", typeof(MeshRenderer));
+            picked.transform.SetParent(bush.transform);
+            bush.GetComponent<Pickable>().m_hideWhenPicked = picked;
             (bush.GetComponent<Pickable>().m_itemPrefab, bush.GetComponent<Pickable>().m_amount, bush.GetComponent<Pickable>().m_respawnTimeMinutes) = (drop.gameObject, 2, 60f);
             prefabs.AddRange(new[] { drop.gameObject, bush });
         }
@@ -112,6 +117,8 @@ public class FarmingTests
         Assert.Equal(Vector3.one * 0.8f, plant.m_healthy.transform.localScale);
         Assert.Null(plant.m_healthy.GetComponent<Pickable>());
         Assert.NotNull(plant.m_healthy.GetComponent<LODGroup>());
+        Assert.False(plant.m_healthy.transform.Find("picked").gameObject.activeSelf);
+        Assert.True(scene.GetPrefab("Hearthbound_sapling_mushroom").GetComponent<Plant>().m_healthy.transform.Find("picked").gameObject.activeSelf);
         Assert.Same(carrotLook, carrot.GetComponent<Plant>().m_healthy);
 
         // Grown from a sapling it gives three times its amount; a wild bush gives its own.
