@@ -46,7 +46,7 @@ namespace Alvelia.Features
         public static bool IsViewer(Container c) =>
             c != null && c.m_nview != null && c.m_nview.IsValid() && !c.m_nview.IsOwner() && Current == c;
 
-        private static bool IsViewerInventory(Inventory inv, out Container c)
+        internal static bool IsViewerInventory(Inventory inv, out Container c)
         {
             c = Current;
             return inv != null && IsViewer(c) && c.GetInventory() == inv;

@@ -77,6 +77,13 @@ namespace Alvelia.Features
                 gui.SetupDragItem(null, null, 1);
                 return;
             }
+            // A chest that is only viewed is edited by its owner alone, as for a drop outside.
+            if (MultiUserChest.IsViewerInventory(source, out _))
+            {
+                player.Message(MessageHud.MessageType.Center, "Take the item out of the chest first");
+                gui.SetupDragItem(null, null, 1);
+                return;
+            }
 
             // A drag amount of 0 or more than the stack is clamped, e.g. a drag of 0 deletes 1.
             int amount = Mathf.Clamp(gui.m_dragAmount, 1, item.m_stack);

@@ -89,6 +89,10 @@ public class MultiUserChestTests
 
         gui.OnSelectedItem(gui.m_containerGrid, box.GetItemAt(0, 0), new Vector2i(0, 0), Modifier.Drop);
         Assert.Equal("Take the item out of the chest first", Scene.LastMessage);
+        gui.SetupDragItem(box.GetItemAt(0, 0), box, 10);
+        MessageHud.instance.m_messages.Clear();
+        gui.m_player.Find("Alvelia_Trash").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.Equal(("Take the item out of the chest first", 10, null), (Scene.LastMessage, box.CountItems(Wood.m_itemData.m_shared.m_name), gui.m_dragItem));
         var stale = Wood.m_itemData.Clone();
         Assert.False(box.MoveItemToThis(mine, stale, 1, 4, 0));
         Assert.Null(box.GetItemAt(4, 0));
