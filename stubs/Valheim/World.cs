@@ -70,9 +70,14 @@ public class Container : MonoBehaviour
             m_nview.InvokeRPC(uid, "RPC_OpenResponse", false);
             return;
         }
+        GiveTo(uid);
+        m_nview.InvokeRPC(uid, "RPC_OpenResponse", true);
+    }
+
+    private void GiveTo(long uid)
+    {
         ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);
         m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "RPC_OpenResponse", true);
     }
 
     public void RPC_OpenResponse(long uid, bool granted)
@@ -88,6 +93,7 @@ public class Container : MonoBehaviour
     {
         if (!m_nview.IsOwner()) return;
         bool granted = (!IsInUse() || uid == ZNet.GetUID()) && CheckAccess(playerID);
+        if (granted) GiveTo(uid);
         m_nview.InvokeRPC(uid, "RPC_StackResponse", granted);
     }
 
@@ -116,7 +122,9 @@ public class Container : MonoBehaviour
     public void RPC_RequestTakeAll(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
-        m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", (!IsInUse() || uid == ZNet.GetUID()) && CheckAccess(playerID));
+        bool granted = (!IsInUse() || uid == ZNet.GetUID()) && CheckAccess(playerID);
+        if (granted) GiveTo(uid);
+        m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", granted);
     }
 
     public void RPC_TakeAllResponse(long sender, bool granted)

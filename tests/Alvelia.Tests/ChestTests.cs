@@ -156,9 +156,16 @@ public class ChestTests
         trash.onClick.Invoke();
         Assert.True(player.GetInventory().ContainsItem(key));
 
-        Scene.Chest(3f, Wood, 1);
+        // A closed chest that another player owns is handed over before it is filled.
+        var theirs = Scene.Chest(3f, Wood, 1);
+        var (me, server) = (ZNet.GetUID(), ZNet.instance.IsServer());
+        theirs.m_nview.GetZDO().SetOwner(me + 1);
         quickStack.onClick.Invoke();
+        Scene.ActAs(server, me + 1);
+        Scene.Pump();
+        Scene.ActAs(server, me);
         Scene.RunFor(1f);
         Assert.Equal("Quick-stacked 15 items", Scene.LastMessage);
+        Assert.Equal(16, Scene.Saved(theirs).CountItems(Wood.m_itemData.m_shared.m_name));
     }
 }

@@ -111,6 +111,14 @@ internal static class Scene
         return chest;
     }
 
+    /// <summary>What the chest's owner saved of it: the items in its ZDO.</summary>
+    public static Inventory Saved(Container chest)
+    {
+        var saved = new Inventory("Saved", null, 8, 4);
+        saved.Load(new ZPackage(Convert.FromBase64String(chest.m_nview.GetZDO().GetString(ZDOVars.s_items))));
+        return saved;
+    }
+
     public static ItemDrop.ItemData Give(Inventory inventory, ItemDrop prefab, int stack)
     {
         var item = prefab.m_itemData.Clone();
