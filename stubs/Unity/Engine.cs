@@ -78,8 +78,6 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public int appliedCount;
-
-        public void Apply() => appliedCount++;
+        public void Apply() { }
     }
 }

@@ -26,11 +26,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite;
-        public float fillAmount = 1f;
-    }
+    public class Image : Graphic { }
 
     public class Button : MonoBehaviour
     {

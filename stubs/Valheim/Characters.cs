@@ -192,7 +192,6 @@ public class Player : Humanoid
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus;
     public bool m_placementGhostValid;
-    public string m_guardianPower = "";
     public StatusEffect m_guardianSE;
     public float m_guardianPowerCooldown;
 
@@ -401,7 +400,6 @@ public class Player : Humanoid
 
     public void SetGuardianPower(string name)
     {
-        m_guardianPower = name;
         m_guardianSE = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(name.GetStableHashCode()) : null;
     }
 

@@ -209,12 +209,6 @@ public class Switch : MonoBehaviour { }
 
 public class HitData
 {
-    [Flags]
-    public enum DamageType
-    {
-        Blunt = 1,
-    }
-
     public enum DamageModifier
     {
         Normal,
@@ -227,7 +221,6 @@ public class HitData
     [Serializable]
     public struct DamageModPair
     {
-        public DamageType m_type;
         public DamageModifier m_modifier;
     }
 

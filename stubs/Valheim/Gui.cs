@@ -131,8 +131,6 @@ public class Hud : MonoBehaviour
             m_foodTime[i].gameObject.SetActive(used);
             if (!used) continue;
             var food = foods[i];
-            m_foodIcons[i].sprite = food.m_item.GetIcon();
-            m_foodBars[i].fillAmount = food.m_health / Mathf.Max(1f, food.m_item.m_shared.m_food);
             m_foodTime[i].text = Mathf.CeilToInt(food.m_time / 60f) + "m";
         }
     }
@@ -164,9 +162,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Vector3 m_pos;
         public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -216,7 +211,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save };
         m_pins.Add(pin);
         return pin;
     }

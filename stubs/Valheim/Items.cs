@@ -95,7 +95,6 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -104,7 +103,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -365,7 +363,6 @@ public class ObjectDB : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 

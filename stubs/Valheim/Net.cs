@@ -100,7 +100,6 @@ public class ZNetPeer
 {
     public ZRpc m_rpc;
     public long m_uid;
-    public string m_playerName;
 
     public ZNetPeer(ZRpc rpc) { m_rpc = rpc; }
 }
@@ -137,13 +136,12 @@ public class ZNet : MonoBehaviour
 
     public double GetTimeSeconds() => m_netTime;
 
-    /// <summary>The server learns who a new connection is: the peer's id and name.</summary>
+    /// <summary>The server learns who a new connection is: the peer's id.</summary>
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         var peer = GetPeer(rpc);
         if (peer == null) m_peers.Add(peer = new ZNetPeer(rpc));
         peer.m_uid = pkg.ReadLong();
-        peer.m_playerName = pkg.ReadString();
     }
 
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
@@ -335,8 +333,6 @@ public static class ZDOVars
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_ammo = "ammo".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
-    public static readonly int s_content = "Content".GetStableHashCode();
-    public static readonly int s_startTime = "StartTime".GetStableHashCode();
 }
 
 public class ZNetView : MonoBehaviour
@@ -366,7 +362,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
 
     /// <summary>Sends the call to the owner of this object.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.GetOwner(), method, parameters);

@@ -55,7 +55,6 @@ public class Smelter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
     }
 
     public ZNetView m_nview;
@@ -65,7 +64,6 @@ public class Smelter : MonoBehaviour
     public int m_fuelPerProduct = 1;
     public float m_secPerProduct = 10f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
-    public int m_produced;
 
     public void Awake()
     {
@@ -124,7 +122,6 @@ public class Smelter : MonoBehaviour
             timer -= m_secPerProduct;
             zdo.Set(ZDOVars.s_queued, GetQueueSize() - 1);
             zdo.Set(ZDOVars.s_fuel, GetFuel() - m_fuelPerProduct);
-            m_produced++;
         }
         zdo.Set(ZDOVars.s_bakeTimer, GetQueueSize() > 0 ? timer : 0f);
     }
@@ -132,24 +129,12 @@ public class Smelter : MonoBehaviour
 
 public class Fermenter : MonoBehaviour
 {
-    public ZNetView m_nview;
     public float m_fermentationDuration = 2400f;
-    public bool m_ready;
 
-    public void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        InvokeRepeating(nameof(SlowUpdate), 2f, 2f);
-    }
+    public void Awake() => InvokeRepeating(nameof(SlowUpdate), 2f, 2f);
 
-    /// <summary>The content is ready once it has fermented for m_fermentationDuration.</summary>
-    public void SlowUpdate()
-    {
-        var zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null || zdo.GetString(ZDOVars.s_content) == "") return;
-        double started = zdo.GetLong(ZDOVars.s_startTime) / (double)System.TimeSpan.TicksPerSecond;
-        m_ready = ZNet.instance.GetTimeSeconds() - started >= m_fermentationDuration;
-    }
+    /// <summary>The game's fermenting tick; the stand-in keeps no fermenting state.</summary>
+    public void SlowUpdate() { }
 }
 
 public class Beehive : MonoBehaviour

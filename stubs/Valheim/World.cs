@@ -359,7 +359,6 @@ public class EnvMan : MonoBehaviour
     public double m_dayLengthSec = 1800.0;
     public double m_skipToTime;
     public double m_timeSkipSpeed = 1.0;
-    public bool m_skipTime;
     public float m_windIntensity = 0.5f;
     public Vector3 m_windDir = Vector3.forward;
 
@@ -376,7 +375,6 @@ public class EnvMan : MonoBehaviour
         double day = Math.Floor(now / m_dayLengthSec);
         m_skipToTime = (day + 1) * m_dayLengthSec + m_dayLengthSec * 0.15;
         m_timeSkipSpeed = (m_skipToTime - now) / 12.0;
-        m_skipTime = true;
     }
 }
 

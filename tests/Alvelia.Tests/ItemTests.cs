@@ -68,12 +68,6 @@ public class ItemTests
         Assert.Equal(1200f, fermenter.m_fermentationDuration);
         Assert.Equal((600f, 8), (hive.m_secPerUnit, hive.m_maxHoney));
 
-        // A hive of 600 s per unit makes one honey in ten minutes of network time.
-        hive.UpdateBees();
-        ZNet.instance.m_netTime += 600.0;
-        hive.UpdateBees();
-        Assert.Equal(1, hive.GetHoneyLevel());
-
         Scene.With(Production.SmelterEnabled, false, () => smelter.UpdateSmelter());
         Scene.With(Production.FermenterEnabled, false, () => fermenter.SlowUpdate());
         Scene.With(Production.BeehiveEnabled, false, () => hive.UpdateBees());

@@ -19,7 +19,7 @@ public class PowerTests
         m_runStaminaDrainModifier = -0.6f,
         m_healthRegenMultiplier = 2f,
         m_staminaUpFront = 50f,
-        m_mods = new List<HitData.DamageModPair> { new() { m_type = HitData.DamageType.Blunt, m_modifier = HitData.DamageModifier.Resistant } },
+        m_mods = new List<HitData.DamageModPair> { new() { m_modifier = HitData.DamageModifier.Resistant } },
     };
 
     private static SE_Stats Passive(Player player, string id) =>

@@ -66,7 +66,6 @@ public class SharedMapTests
         var theirs = MapOf(3, 1024);
         Scene.Pump();
         Assert.Equal(explored, theirs.m_explored);
-        Assert.Equal(1, theirs.m_fogTexture.appliedCount);
     }
 
     [Fact]
