@@ -23,6 +23,7 @@ public class MultiUserChestTests
         wood.m_quality = 2;
         chest.Save();
         gui.Show(chest);
+        chest.SetInUse(true);
         Scene.ActAs(server: false, uid: 2);
         return (chest, gui, player.GetInventory());
     }
@@ -64,28 +65,30 @@ public class MultiUserChestTests
     {
         var (chest, gui, mine) = ViewedChest();
         var box = chest.GetInventory();
+        // What the owner saved: a viewer's own edits of the chest are never saved.
+        Inventory Saved() => Scene.Saved(chest);
         gui.SetupDragItem(box.GetItemAt(0, 0), box, 3);
         gui.OnSelectedItem(gui.m_playerGrid, null, new Vector2i(2, 2), Modifier.Select);
         Exchange();
-        Assert.Equal((7, 3, 2), (box.GetItemAt(0, 0).m_stack, mine.GetItemAt(2, 2).m_stack, mine.GetItemAt(2, 2).m_quality));
+        Assert.Equal((7, 3, 2), (Saved().GetItemAt(0, 0).m_stack, mine.GetItemAt(2, 2).m_stack, mine.GetItemAt(2, 2).m_quality));
 
         gui.SetupDragItem(mine.GetItemAt(2, 2), mine, 2);
         gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(3, 1), Modifier.Select);
         Exchange();
-        Assert.Equal((2, 2, 1), (box.GetItemAt(3, 1).m_stack, box.GetItemAt(3, 1).m_quality, mine.GetItemAt(2, 2).m_stack));
+        Assert.Equal((2, 2, 1), (Saved().GetItemAt(3, 1).m_stack, Saved().GetItemAt(3, 1).m_quality, mine.GetItemAt(2, 2).m_stack));
 
         gui.SetupDragItem(box.GetItemAt(3, 1), box, 2);
         gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(4, 1), Modifier.Select);
         Exchange();
-        Assert.Equal(2, box.GetItemAt(4, 1).m_stack);
+        Assert.Equal(2, Saved().GetItemAt(4, 1).m_stack);
 
         gui.OnSelectedItem(gui.m_containerGrid, box.GetItemAt(4, 1), new Vector2i(4, 1), Modifier.Move);
         Exchange();
-        Assert.Null(box.GetItemAt(4, 1));
+        Assert.Null(Saved().GetItemAt(4, 1));
         Assert.Equal(3, mine.CountItems(Wood.m_itemData.m_shared.m_name));
         gui.OnSelectedItem(gui.m_playerGrid, mine.GetItemAt(2, 2), new Vector2i(2, 2), Modifier.Move);
         Exchange();
-        Assert.Equal((10, 0), (box.CountItems(Wood.m_itemData.m_shared.m_name), mine.NrOfItems()));
+        Assert.Equal((10, 0), (Saved().CountItems(Wood.m_itemData.m_shared.m_name), mine.NrOfItems()));
 
         gui.OnSelectedItem(gui.m_containerGrid, box.GetItemAt(0, 0), new Vector2i(0, 0), Modifier.Drop);
         Assert.Equal("Take the item out of the chest first", Scene.LastMessage);
@@ -105,13 +108,13 @@ public class MultiUserChestTests
         var box = chest.GetInventory();
         Assert.True(chest.TakeAll());
         Exchange();
-        Assert.Equal((0, 10), (box.NrOfItems(), mine.CountItems(Wood.m_itemData.m_shared.m_name)));
+        Assert.Equal((0, 10), (Scene.Saved(chest).NrOfItems(), mine.CountItems(Wood.m_itemData.m_shared.m_name)));
 
         Scene.Give(box, Wood, 1);
         chest.Save();
         chest.StackAll();
         Exchange();
-        Assert.Equal((11, 0), (box.CountItems(Wood.m_itemData.m_shared.m_name), mine.NrOfItems()));
+        Assert.Equal((11, 0), (Scene.Saved(chest).CountItems(Wood.m_itemData.m_shared.m_name), mine.NrOfItems()));
 
         Scene.ActAs(server: true, uid: 1);
         for (int i = box.NrOfItems(); i < 10; i++) Scene.Give(box, Stone, 50);
