@@ -190,9 +190,12 @@ namespace Alvelia.Features
         {
             if (x >= 0 && y >= 0 && x < inv.GetWidth() && y < inv.GetHeight())
             {
-                inv.AddItem(item, item.m_stack, x, y);
-                if (item.m_stack <= 0)
+                ItemDrop.ItemData slot = inv.GetItemAt(x, y);
+                int had = slot != null ? slot.m_stack : 0;
+                if (inv.AddItem(item, item.m_stack, x, y))
                     return true;
+                // The slot takes a copy, so what a stack there took is taken off the item here.
+                item.m_stack -= slot != null ? slot.m_stack - had : 0;
             }
             return inv.AddItem(item);
         }

@@ -164,7 +164,8 @@ namespace Alvelia.Features
             }
         }
 
-        private static byte[] Decompress(byte[] packed)
+        // Inflates no more than a grid of that many bits holds, since FromBytes keeps no more.
+        private static byte[] Decompress(byte[] packed, int bits)
         {
             using (var ms = new MemoryStream(packed))
             using (var ds = new DeflateStream(ms, CompressionMode.Decompress))
@@ -172,7 +173,7 @@ namespace Alvelia.Features
             {
                 var buf = new byte[16384];
                 int read;
-                while ((read = ds.Read(buf, 0, buf.Length)) > 0) outMs.Write(buf, 0, read);
+                while (outMs.Length < (bits + 31) / 32 * 4L && (read = ds.Read(buf, 0, buf.Length)) > 0) outMs.Write(buf, 0, read);
                 return outMs.ToArray();
             }
         }
@@ -245,7 +246,7 @@ namespace Alvelia.Features
                 using (var ms = new MemoryStream())
                 {
                     foreach (var p in inc.Parts) ms.Write(p, 0, p.Length);
-                    return FromBytes(Decompress(ms.ToArray()), bits);
+                    return FromBytes(Decompress(ms.ToArray(), bits), bits);
                 }
             }
             catch (Exception ex)
@@ -289,7 +290,7 @@ namespace Alvelia.Features
                 // overwritten on the next save.
                 if (pkg.ReadInt() != FileVersion) return;
                 _masterBits = pkg.ReadInt();
-                _master = FromBytes(Decompress(pkg.ReadByteArray()), _masterBits);
+                _master = FromBytes(Decompress(pkg.ReadByteArray(), _masterBits), _masterBits);
                 int n = pkg.ReadInt();
                 for (int i = 0; i < n; i++)
                 {

@@ -182,7 +182,7 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Moves up to amount of the item into the slot, taking it off the item's stack; true when all of it went.</summary>
+    /// <summary>Adds a copy of up to amount of the item to the slot, leaving the item's own stack as it is; true when all of it went.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
     {
         amount = Mathf.Min(amount, item.m_stack);
@@ -191,7 +191,7 @@ public class Inventory
         int moved;
         if (target == null)
         {
-            moved = Mathf.Min(amount, item.m_shared.m_maxStackSize);
+            moved = amount;
             var placed = item.Clone();
             placed.m_stack = moved;
             placed.m_gridPos = new Vector2i(x, y);
@@ -204,7 +204,6 @@ public class Inventory
             moved = Mathf.Min(target.m_shared.m_maxStackSize - target.m_stack, amount);
             target.m_stack += moved;
         }
-        item.m_stack -= moved;
         Changed();
         return moved == amount;
     }
@@ -270,11 +269,11 @@ public class Inventory
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (fromInventory == this && GetItemAt(x, y) == item) return true;
-        var moving = item.Clone();
+        var target = GetItemAt(x, y);
+        int had = target?.m_stack ?? 0;
         amount = Mathf.Min(amount, item.m_stack);
-        moving.m_stack = amount;
-        AddItem(moving, amount, x, y);
-        int moved = amount - moving.m_stack;
+        AddItem(item, amount, x, y);
+        int moved = (GetItemAt(x, y)?.m_stack ?? 0) - had;
         if (moved > 0) fromInventory.RemoveItem(item, moved);
         return moved == amount;
     }

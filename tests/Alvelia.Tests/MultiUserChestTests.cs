@@ -117,6 +117,15 @@ public class MultiUserChestTests
         Assert.Equal((11, 0), (Scene.Saved(chest).CountItems(Wood.m_itemData.m_shared.m_name), mine.NrOfItems()));
 
         Scene.ActAs(server: true, uid: 1);
+        var pile = Scene.Give(box, Stone, 48);
+        chest.Save();
+        Scene.ActAs(server: false, uid: 2);
+        MultiUserChest.PutFromPlayer(chest, Scene.Give(mine, Stone, 5), 5, pile.m_gridPos.x, pile.m_gridPos.y);
+        Exchange();
+        Assert.Equal((53, 0), (Scene.Saved(chest).CountItems(Stone.m_itemData.m_shared.m_name), mine.NrOfItems()));
+
+        Scene.ActAs(server: true, uid: 1);
+        box.RemoveItem(Stone.m_itemData.m_shared.m_name, 53);
         for (int i = box.NrOfItems(); i < 10; i++) Scene.Give(box, Stone, 50);
         Scene.ActAs(server: false, uid: 2);
         var extra = Scene.Give(mine, Stone, 5);
