@@ -269,8 +269,7 @@ public class Inventory
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (fromInventory == this && GetItemAt(x, y) == item) return true;
-        var target = GetItemAt(x, y);
-        int had = target?.m_stack ?? 0;
+        int had = GetItemAt(x, y)?.m_stack ?? 0;
         amount = Mathf.Min(amount, item.m_stack);
         AddItem(item, amount, x, y);
         int moved = (GetItemAt(x, y)?.m_stack ?? 0) - had;
