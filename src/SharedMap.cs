@@ -104,7 +104,7 @@ namespace Alvelia.Features
 
         // --- bit grid <-> words/bytes ---
 
-        private static int[] Words(System.Collections.BitArray bits)
+        private static int[] Words(BitArray bits)
         {
             // Rounds up to whole 32-bit words, e.g. 70 bits need 3 words.
             var w = new int[(bits.Length + 31) / 32];
@@ -384,7 +384,7 @@ namespace Alvelia.Features
             _fileDirty = true;
             // Broadcasts to everyone, including the adder. OnPinAdded skips pins the client
             // already has.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcPinAdded, pos, type, name);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcPinAdded, pos, type, name);
         }
 
         private static void OnPinRemove(long sender, Vector3 pos, int type, string name)
@@ -393,7 +393,7 @@ namespace Alvelia.Features
             LoadFile();
             if (MasterPins.RemoveAll(p => p.Matches(pos, type, name)) == 0) return;
             _fileDirty = true;
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcPinRemoved, pos, type, name);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcPinRemoved, pos, type, name);
         }
 
         // --- client ---
@@ -487,7 +487,7 @@ namespace Alvelia.Features
                 _broadcastTimer = SyncInterval.Value;
                 var p = _pending;
                 _pending = null;
-                SendGrid(0L, RpcExploredDown, p, _masterBits);
+                SendGrid(ZRoutedRpc.Everybody, RpcExploredDown, p, _masterBits);
             }
         }
 
