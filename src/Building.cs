@@ -22,7 +22,7 @@ public static class Building
             "Change how fast structural support drops off.");
         StabilityLoss = Core.ConfigSync.Bind(cfg, Section, "Stability Loss Multiplier", 0.5f,
             "How much support is lost per piece away from the ground, both upwards and sideways. 1 = vanilla, 0.5 = you can build about twice as high/far, 0.1 = about ten times.",
-            new BepInEx.Configuration.AcceptableValueRange<float>(0.05f, 2f));
+            new AcceptableValueRange<float>(0.05f, 2f));
     }
 
     // Scaling the losses returned by GetMaterialProperties scales the

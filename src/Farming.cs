@@ -98,8 +98,7 @@ namespace Alvelia.Features
         static float Extent(GameObject go)
         {
             string key = Utils.GetPrefabName(go);
-            float cached;
-            if (ExtentCache.TryGetValue(key, out cached)) return cached;
+            if (ExtentCache.TryGetValue(key, out float cached)) return cached;
 
             float extent = MeasureExtent(go);
             ExtentCache[key] = extent;

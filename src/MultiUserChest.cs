@@ -357,7 +357,7 @@ namespace Alvelia.Features
         {
             private static bool Prefix(Container __instance, ref bool __result)
             {
-                if (!MultiUserChest.IsViewer(__instance))
+                if (!IsViewer(__instance))
                     return true;
                 var pkg = new ZPackage();
                 pkg.Write(OpTakeAll);
@@ -372,9 +372,9 @@ namespace Alvelia.Features
         {
             private static bool Prefix(Container __instance)
             {
-                if (!MultiUserChest.IsViewer(__instance))
+                if (!IsViewer(__instance))
                     return true;
-                MultiUserChest.StackAllAsViewer(__instance, false);
+                StackAllAsViewer(__instance, false);
                 return false;
             }
         }

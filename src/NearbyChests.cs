@@ -76,7 +76,7 @@ namespace Alvelia.Features
             Vector3 pos = player.transform.position;
             // Destroyed Unity objects compare equal to null. Pruning them here keeps the foreach
             // below from touching dead containers.
-            All.RemoveWhere((Container c) => c == null);
+            All.RemoveWhere(c => c == null);
             foreach (Container c in All)
             {
                 ZNetView nview = c.m_nview;

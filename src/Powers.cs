@@ -125,7 +125,7 @@ namespace Alvelia.Features
         {
             // Boss powers are looked up by the stable hash of their prefab name, the same id that
             // SetGuardianPower receives.
-            var vanilla = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode(id)) : null;
+            var vanilla = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(id.GetStableHashCode()) : null;
             if (!vanilla) return null;
 
             var se = Object.Instantiate(vanilla);
