@@ -263,10 +263,10 @@ namespace Alvelia.Features
             {
                 if (!RestedEnabled.Value)
                 {
-                    // Multiplies the instance's fields each time Setup runs. Scaling both the base
-                    // and the per-comfort part keeps comfort's share proportional.
                     return;
                 }
+                // Multiplies the instance's fields each time Setup runs. Scaling both the base
+                // and the per-comfort part keeps comfort's share proportional.
                 float multiplier = RestedDuration.Value;
                 __instance.m_baseTTL *= multiplier;
                 __instance.m_TTLPerComfortLevel *= multiplier;
